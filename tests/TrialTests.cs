@@ -77,8 +77,9 @@ public class TrialTests : IDisposable {
     f.clip = Enumerable.Repeat(Probe.Frame(0, 0, 0), 48).ToList();
     f.Down(60, 560);
     Assert.True(f.playing);
+    var clock = System.Diagnostics.Stopwatch.StartNew();
     Probe.Wait(Task.Delay(300));
-    Assert.InRange(f.frame, 3, 12);
+    Assert.InRange(f.frame, 3, clock.ElapsedMilliseconds * 24 / 1000 + 1);
     f.Key(Keys.Space);
     Assert.False(f.playing);
     f.Key(Keys.Space);
