@@ -33,7 +33,7 @@ public class TrialTests : IDisposable {
   readonly Probe f = new Probe();
   readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
   public TrialTests() { Directory.CreateDirectory(dir); }
-  public void Dispose() { f.busy = false; f.Dispose(); Directory.Delete(dir, true); }
+  public void Dispose() { f.Dispose(); Directory.Delete(dir, true); }
 
   static byte[] Px(byte b, byte g, byte r, params int[] v) => Trial.Grade(new byte[] { b, g, r, 255 }, v).Take(3).ToArray();
 
