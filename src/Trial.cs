@@ -174,8 +174,8 @@ public class Trial : Form {
     try {
       // Loading runs off the UI thread, and the clip is replaced only on success, so a failed load
       // keeps the previous clip.
-      List<byte[]> loaded = await Task.Run(() => MF.Load(path));
-      clip = loaded; frame = 0; title = Path.GetFileName(path);
+      clip = await Task.Run(() => MF.Load(path));
+      frame = 0; title = Path.GetFileName(path);
       if (title.Length > 34) title = title.Substring(0, 30) + "…";
       values = new int[] { 0, 100, 100, 0, 0 };
       status = "Ready   /   " + clip.Count + " frames   /   Trial exports up to 10 seconds";
