@@ -19,10 +19,10 @@ using Xunit;
 class Probe : Trial {
   public Probe() { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); ClientSize = new Size(W, H); }
   public void Down(int x, int y) => OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
-  public void Move(int x, int y) => OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
+  public void Drag(int x, int y) => OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x, y, 0));
   public void Up() => OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
   public void Key(Keys k) => OnKeyDown(new KeyEventArgs(k));
-  public void Paint(Graphics g) => OnPaint(new PaintEventArgs(g, new Rectangle(0, 0, W, H)));
+  public void PaintOn(Graphics g) => OnPaint(new PaintEventArgs(g, new Rectangle(0, 0, W, H)));
   /// <summary>Pumps the message loop until the task ends, as the running program would.</summary>
   public static void Wait(Task t) { var limit = DateTime.Now.AddSeconds(60); while (!t.IsCompleted && DateTime.Now < limit) { Application.DoEvents(); Thread.Sleep(5); } Assert.True(t.IsCompleted); t.Wait(); }
   public static byte[] Frame(byte b, byte g, byte r) { var f = new byte[640 * 360 * 4]; for (int i = 0; i < f.Length; i += 4) { f[i] = b; f[i + 1] = g; f[i + 2] = r; f[i + 3] = 255; } return f; }
@@ -51,9 +51,9 @@ public class TrialTests : IDisposable {
 
   [Fact]
   public void SliderDragSetsValueAndResetRestoresAll() {
-    f.Down(332 + 55, 690); f.Move(332 + 165, 690); f.Up();
+    f.Down(332 + 55, 690); f.Drag(332 + 165, 690); f.Up();
     Assert.Equal(125, f.values[1]);
-    f.Move(332, 690);
+    f.Drag(332, 690);
     Assert.Equal(125, f.values[1]);
     f.Down(1385, 700);
     Assert.Equal(100, f.values[4]);
@@ -66,9 +66,9 @@ public class TrialTests : IDisposable {
     f.clip = Enumerable.Repeat(Probe.Frame(0, 0, 0), 241).ToList();
     f.Down(740, 567);
     Assert.Equal(120, f.frame);
-    f.Move(1400, 567);
+    f.Drag(1400, 567);
     Assert.Equal(240, f.frame);
-    f.Move(100, 567);
+    f.Drag(100, 567);
     Assert.Equal(0, f.frame);
   }
 
@@ -101,7 +101,7 @@ public class TrialTests : IDisposable {
     f.values[0] = 10;
     using (var bmp = new Bitmap(Trial.W, Trial.H))
     using (var g = Graphics.FromImage(bmp)) {
-      f.Paint(g);
+      f.PaintOn(g);
       Assert.Equal(Color.FromArgb(60, 60, 60), bmp.GetPixel(372, 336));
       Assert.Equal(Color.FromArgb(120, 120, 120), bmp.GetPixel(1068, 336));
     }
