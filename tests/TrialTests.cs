@@ -109,7 +109,7 @@ public class TrialTests : IDisposable {
 
   [Fact]
   public void ExportWritesTheGradedClipThatOpensAgain() {
-    var h = f.Handle;
+    _ = f.Handle; // Export reports progress through BeginInvoke, which needs the window handle
     f.clip = Enumerable.Repeat(Probe.Frame(40, 60, 100), 30).ToList();
     f.values[0] = 10;
     string path = Path.Combine(dir, "out.mp4");
